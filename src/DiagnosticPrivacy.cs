@@ -22,6 +22,7 @@ public static class DiagnosticPrivacy
         return value[..Math.Min(value.Length,limit)];}
         catch(System.Text.RegularExpressions.RegexMatchTimeoutException){return "[redaction limit]";}
     }
+    public static string BoundedError(string value)=>Text(value,500);
     /// <summary>
     /// The result is cloned so it outlives the disposed document.
     /// </summary>

@@ -55,9 +55,9 @@ public sealed class JalnoRiaServiceClient
 
     public async Task<ServiceStatus> GetStatusAsync(CancellationToken cancellationToken)
     {
-        // Status does not go through EnsureSuccessAsync; a failing status code throws
-        // HttpRequestException instead.
-        return await _httpClient.GetFromJsonAsync<ServiceStatus>("status", cancellationToken)
+        using var response = await _httpClient.GetAsync("status", cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<ServiceStatus>(cancellationToken)
                ?? new ServiceStatus();
     }
 

@@ -13,7 +13,7 @@ public sealed class PerformanceHistoryRecorder : IDisposable {
     private readonly Task _worker;
     private readonly object _sync = new();
     private readonly Queue<JsonElement> _samples = new();
-    private readonly Dictionary<int, (double CpuSeconds, long ReadBytes, long WriteBytes)> _previous = new();
+    private readonly Dictionary<int, (double CpuSeconds, long? ReadBytes, long? WriteBytes)> _previous = new();
     private string? _storageError;
     private ulong _idle;
     private ulong _kernel;
@@ -31,7 +31,7 @@ public sealed class PerformanceHistoryRecorder : IDisposable {
         // mutates it.
         lock (_sync) return new {
             sampleSeconds = 2,
-            retainedSeconds = MaximumSamples,
+            retainedSeconds = MaximumSamples * 2,
             eventAtUtc,
             storageError = _storageError,
             samples = _samples.ToArray(),
@@ -91,7 +91,7 @@ public sealed class PerformanceHistoryRecorder : IDisposable {
         var memory = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
         var memoryValid = GlobalMemoryStatusEx(ref memory);
         var sampled = new List<ProcessSample>();
-        var current = new Dictionary<int, (double CpuSeconds, long ReadBytes, long WriteBytes)>();
+        var current = new Dictionary<int, (double CpuSeconds, long? ReadBytes, long? WriteBytes)>();
         var unavailable = 0;
         foreach (var process in Process.GetProcesses()) using (process) {
             try {
@@ -106,10 +106,9 @@ public sealed class PerformanceHistoryRecorder : IDisposable {
                 double? cpu = intervalSeconds <= 0 || !_previous.ContainsKey(process.Id) || cpuSeconds < previous.CpuSeconds ? null : Math.Round(Math.Clamp(100 * (cpuSeconds - previous.CpuSeconds) / intervalSeconds / Environment.ProcessorCount, 0, 100), 2);
                 long? read = ioAvailable && intervalSeconds > 0 && _previous.ContainsKey(process.Id) && io.ReadBytes >= previous.ReadBytes ? (long)((io.ReadBytes - previous.ReadBytes) / intervalSeconds) : null;
                 long? write = ioAvailable && intervalSeconds > 0 && _previous.ContainsKey(process.Id) && io.WriteBytes >= previous.WriteBytes ? (long)((io.WriteBytes - previous.WriteBytes) / intervalSeconds) : null;
-                // A failed IO counter read still stores the zeroed counters. The next delta is
-                // then measured from zero, because the availability check only looks at the
-                // current read.
-                current[process.Id] = (cpuSeconds, io.ReadBytes, io.WriteBytes);
+                // A failed IO counter read stores no IO baseline, so the next sample's IO rates
+                // are null rather than measured from zero.
+                current[process.Id] = (cpuSeconds, ioAvailable ? io.ReadBytes : null, ioAvailable ? io.WriteBytes : null);
                 sampled.Add(new(
                     process.Id,
                     DiagnosticPrivacy.Text(name, 100),
