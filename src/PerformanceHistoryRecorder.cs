@@ -7,6 +7,7 @@ using System.Text.Json;
 namespace JalnoRia.Windows.Services;
 public sealed class PerformanceHistoryRecorder : IDisposable {
     private const int MaximumSamples = 300;
+    private const int SampleSeconds = 2;
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
     private readonly string _path;
     private readonly CancellationTokenSource _shutdown = new();
@@ -30,8 +31,8 @@ public sealed class PerformanceHistoryRecorder : IDisposable {
         // The sample queue is copied under the lock so callers never see it while the worker
         // mutates it.
         lock (_sync) return new {
-            sampleSeconds = 2,
-            retainedSeconds = MaximumSamples * 2,
+            sampleSeconds = SampleSeconds,
+            retainedSeconds = MaximumSamples * SampleSeconds,
             eventAtUtc,
             storageError = _storageError,
             samples = _samples.ToArray(),
@@ -48,7 +49,7 @@ public sealed class PerformanceHistoryRecorder : IDisposable {
         long? WriteBytesPerSecond);
     private async Task RunAsync() {
         using var counters = new NativeCounters();
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(2));
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(SampleSeconds));
         while (!_shutdown.IsCancellationRequested && await timer.WaitForNextTickAsync(_shutdown.Token).ConfigureAwait(false)) {
             try {
                 var sample = Capture(counters);
