@@ -1,15 +1,16 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 namespace JalnoRia.Windows.Services;
 public static class DiagnosticPrivacy
 {
     /// <summary>
     /// Each pattern has a 100 ms match timeout.
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex Uuid=new(@"(?i)\b[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}\b",System.Text.RegularExpressions.RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
-    static readonly System.Text.RegularExpressions.Regex Secrets=new(@"(?i)(password|passwd|authorization|bearer|access[_-]?token|refresh[_-]?token|private[_ -]?key|client[_-]?secret)\s*[:= ]\s*[^\s,;]+",System.Text.RegularExpressions.RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
-    static readonly System.Text.RegularExpressions.Regex Url=new(@"(?i)\b(?:https?|vless|vmess|trojan|ss)://[^\s<>""']+",System.Text.RegularExpressions.RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
-    static readonly System.Text.RegularExpressions.Regex UserPath=new(@"(?i)[a-z]:\\Users\\[^\s""<>]+",System.Text.RegularExpressions.RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
-    static readonly System.Text.RegularExpressions.Regex Opaque=new(@"[A-Za-z0-9_+/=-]{80,}",System.Text.RegularExpressions.RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
+    static readonly Regex Uuid=new(@"(?i)\b[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}\b",RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
+    static readonly Regex Secrets=new(@"(?i)(password|passwd|authorization|bearer|access[_-]?token|refresh[_-]?token|private[_ -]?key|client[_-]?secret)\s*[:= ]\s*[^\s,;]+",RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
+    static readonly Regex Url=new(@"(?i)\b(?:https?|vless|vmess|trojan|ss)://[^\s<>""']+",RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
+    static readonly Regex UserPath=new(@"(?i)[a-z]:\\Users\\[^\s""<>]+",RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
+    static readonly Regex Opaque=new(@"[A-Za-z0-9_+/=-]{80,}",RegexOptions.Compiled,TimeSpan.FromMilliseconds(100));
     public static string Text(string value,int limit=2000)
     {
         if(string.IsNullOrEmpty(value))return "";
@@ -20,7 +21,7 @@ public static class DiagnosticPrivacy
         // of returning partly masked text.
         try{value=Secrets.Replace(value,"[redacted]");value=Uuid.Replace(value,"[redacted-uuid]");value=Url.Replace(value,"[address redacted]");value=UserPath.Replace(value,"[user path]");value=Opaque.Replace(value,"[opaque value]");
         return value[..Math.Min(value.Length,limit)];}
-        catch(System.Text.RegularExpressions.RegexMatchTimeoutException){return "[redaction limit]";}
+        catch(RegexMatchTimeoutException){return "[redaction limit]";}
     }
     public static string BoundedError(string value)=>Text(value,500);
     /// <summary>
