@@ -1,5 +1,3 @@
-using JalnoRia.Windows.Models;
-
 namespace JalnoRia.Windows.Services;
 
 /// <summary>
